@@ -418,10 +418,9 @@ class Program
 
                 // at this point LibSubP[0] is the sub name and LibSubP[1] is the parameter list
 
-                 parmmatch = LibSubP[1].Split(",");
+                 parmmatch = LibSubP[1].Length == 0 ? Array.Empty<string>() : LibSubP[1].Split(",");
 
-                // This counts comma-separated pieces, so "sub()" counts as one empty argument, not
-                // zero.
+                // This counts comma-separated pieces; an empty list, as in "sub()", counts as zero.
                 parmshould = parmmatch.Length;
                 if (bloud)
                 {
