@@ -329,8 +329,9 @@ class Program
 
         string nameCheck;
 
-        StreamWriter sw = new StreamWriter(outfile);
-        StreamWriter sw2 = new StreamWriter(cfile);
+        // AutoFlush keeps what was written so far when a run stops on an error or an exception.
+        StreamWriter sw = new StreamWriter(outfile) { AutoFlush = true };
+        StreamWriter sw2 = new StreamWriter(cfile) { AutoFlush = true };
 
         sw.WriteLine("********************************************************************************************************");
         sw.WriteLine("*  FXCore Preprocessor Listing File");
@@ -392,8 +393,14 @@ class Program
                 string[] LibSub;
 
                 // Splits at the first '.' only: "@lib.sub(a,b)" becomes "lib" and "sub(a,b)". A
-                // call with no '.' gives a single piece, and LibSub[1] is then read anyway.
+                // call with no '.' or no '(' is reported as an error.
                 LibSub = SplitComment[0].Split(".", 2, StringSplitOptions.None);
+                if (LibSub.Length < 2 || !LibSub[1].Contains('('))
+                {
+                    sw.WriteLine("ERROR: Expected @library.sub(...) at line " + linecounter.ToString() + " : " + curline);
+                    sw.Close();
+                    Environment.Exit(1);
+                }
 
                 // sanity check to make sure the library file is there
                 if (File.Exists(libpath + LibSub[0] + ".fxl") == false)
@@ -452,12 +459,12 @@ class Program
 
                         parmis = 0; // should match parmshould
 
-                        // The parameter tables are rebuilt for every matched sub, so .MEM names
-                        // registered in one expansion do not carry into the next. labelsList is
-                        // not cleared and keeps every .MEM name seen so far.
+                        // The parameter tables and labelsList are rebuilt for every matched sub,
+                        // so .MEM names registered in one expansion do not carry into the next.
                         recList.Clear();
                         typeList.Clear();
                         descList.Clear();
+                        labelsList.Clear();
 
                         foreach (XmlElement xee in ldrx.SelectNodes("param"))
                         {
