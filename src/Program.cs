@@ -180,7 +180,7 @@ class Program
                 }
                 else
                 {
-                    Console.WriteLine("ERROR: Library path does not exist" + libpath.ToString());
+                    Console.WriteLine("ERROR: Library path does not exist" + libpath);
                     Environment.Exit(1);
                 }
             } // library path
@@ -242,7 +242,7 @@ class Program
                 }
                 else
                 {
-                    Console.WriteLine("ERROR: Library does not exist" + libpath.ToString());
+                    Console.WriteLine("ERROR: Library does not exist" + libpath);
                     Environment.Exit(1);
                 }
             } // dump FXC lib file
@@ -252,7 +252,7 @@ class Program
                 // process here -- check for filename
                 if (counter != args.Count() - 1)
                 {
-                    Console.WriteLine("ERROR: Invalid parameter: " + args[counter].ToString());
+                    Console.WriteLine("ERROR: Invalid parameter: " + args[counter]);
                     Environment.Exit(1);
                 }
             }
@@ -471,9 +471,9 @@ class Program
                             // populate lists
                             if (parmis >= parmshould)
                             {
-                                Console.WriteLine("ERROR: Parameter counts do not match at line " + linecounter.ToString() + " : " + curline.ToString());
+                                Console.WriteLine("ERROR: Parameter counts do not match at line " + linecounter.ToString() + " : " + curline);
                                 Console.WriteLine("Check for a missing comma between parameters in program source");
-                                sw.WriteLine("ERROR: Parameter counts do not match at line " + linecounter.ToString() + " : " + curline.ToString());
+                                sw.WriteLine("ERROR: Parameter counts do not match at line " + linecounter.ToString() + " : " + curline);
                                 sw.WriteLine("Check for a missing comma between parameters in program source");
                                 sw.Close();
                                 Environment.Exit(1);
@@ -505,8 +505,8 @@ class Program
                         // the sub declares.
                         if (parmshould != parmis)
                         {
-                            Console.WriteLine("ERROR: Parameter counts do not match at line " + linecounter.ToString() + " : " + curline.ToString());
-                            sw.WriteLine("ERROR: Parameter counts do not match at line " + linecounter.ToString() + " : " + curline.ToString());
+                            Console.WriteLine("ERROR: Parameter counts do not match at line " + linecounter.ToString() + " : " + curline);
+                            sw.WriteLine("ERROR: Parameter counts do not match at line " + linecounter.ToString() + " : " + curline);
                             sw.Close();
                             Environment.Exit(1);
                         }
@@ -687,9 +687,7 @@ class Program
                                                     Console.WriteLine("Token: " + token.ToString());
                                                 }
 
-                                                ShuntingYard.TokenType xyz = token.Type;
-
-                                                if (xyz.Equals(ShuntingYard.TokenType.Variable))
+                                                if (token.Type.Equals(ShuntingYard.TokenType.Variable))
                                                 {
                                                     // Membership is tested on the raw token value but
                                                     // the lookup uses the trimmed value, so both are
