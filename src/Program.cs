@@ -448,10 +448,10 @@ class Program
                 }
 
                 // go through all the sub routines and find the one
-                foreach (XmlNode ldrx in xdoc.SelectNodes("/library/sub"))
+                foreach (XmlNode subroutine in xdoc.SelectNodes("/library/sub"))
                 {
                     // match sub name
-                    if (ldrx["name"].InnerText.Equals(LibSubP[0]))
+                    if (subroutine["name"].InnerText.Equals(LibSubP[0]))
                     {
                         foundarg = true;
 
@@ -466,7 +466,7 @@ class Program
                         descList.Clear();
                         labelsList.Clear();
 
-                        foreach (XmlElement xee in ldrx.SelectNodes("param"))
+                        foreach (XmlElement parameter in subroutine.SelectNodes("param"))
                         {
                             // populate lists
                             if (parmis >= parmshould)
@@ -482,13 +482,13 @@ class Program
                             // Keys and values are uppercased because the code lines are uppercased
                             // before they are matched against them. A repeated param name within
                             // one sub makes Add throw.
-                            recList.Add(xee.SelectSingleNode("name").InnerText.ToUpper(), parmmatch[parmis].ToUpper());
-                            typeList.Add(xee.SelectSingleNode("name").InnerText.ToUpper(), xee.SelectSingleNode("type").InnerText.ToUpper());
-                            descList.Add(xee.SelectSingleNode("name").InnerText.ToUpper(), xee.SelectSingleNode("desc").InnerText.ToUpper());
+                            recList.Add(parameter.SelectSingleNode("name").InnerText.ToUpper(), parmmatch[parmis].ToUpper());
+                            typeList.Add(parameter.SelectSingleNode("name").InnerText.ToUpper(), parameter.SelectSingleNode("type").InnerText.ToUpper());
+                            descList.Add(parameter.SelectSingleNode("name").InnerText.ToUpper(), parameter.SelectSingleNode("desc").InnerText.ToUpper());
                             parmis++;
                             if (bloud)
                             {
-                                Console.WriteLine("Added parameter : " + xee.SelectSingleNode("name").InnerText.ToUpper());
+                                Console.WriteLine("Added parameter : " + parameter.SelectSingleNode("name").InnerText.ToUpper());
                             }
                         } // available params
 
@@ -513,7 +513,7 @@ class Program
                         
                         // OK time to replace lines...
 
-                        var codenews = ldrx.SelectSingleNode("code");
+                        var codeNode = subroutine.SelectSingleNode("code");
 
                         sw.WriteLine("Matching:");
 
@@ -522,7 +522,7 @@ class Program
                             sw.WriteLine(kvp.Key + " : " + kvp.Value + " : " + typeList[kvp.Key]);
                         }
 
-                        string[] Lines = Regex.Split(codenews.InnerText, "\\r?\\n");
+                        string[] Lines = Regex.Split(codeNode.InnerText, "\\r?\\n");
                         foreach (string cline in Lines) {
 
                             //Strip extra spaces, we want single spaces
