@@ -571,7 +571,7 @@ class Program
                                     parse2 = Regex.Split(SplitComment2[0], @",|\s+");
 
                                     // For these jumps the target is taken as the last operand and
-                                    // gets the same "_line" suffix as the labels at 490, so it
+                                    // gets the same "_line" suffix as the labels above, so it
                                     // lands on the label inside this expansion: "JMP LOOP" on line
                                     // 12 becomes "JMP LOOP_12".
                                     if (specialjump.Contains(parse2[0].Trim()))
